@@ -12,7 +12,7 @@ using System.Text;
 using System.Xml.Serialization;
 using UnityEngine;
 using UtilStuff;
-using static DefaultPluginUtil;
+using DefaultPluginUtil;
 
 namespace ItemManager
 {
