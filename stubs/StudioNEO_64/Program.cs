@@ -129,7 +129,7 @@ public static class Program
 				var keys = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
 				Debug.Log("pressed " + string.Join(" ", keys));
 				Frame(keys);
-				return;
+				break;
 			case "frames":
 				for (int i = int.Parse(rest); i > 0; i--) Frame();
 				Debug.Log($"{rest} frames");

@@ -32,6 +32,8 @@ namespace ItemManager
 			if (prevListItem.Equals(listItem, System.StringComparison.Ordinal))
 				return;
 			dic[item.no] = listItem;
+			// The list file keeps the line's own id.
+			listFileDic[item.GetPathId()] = listFileDic[item.GetPathId()].Split('>')[0] + listItem.Substring(listItem.IndexOf('>'));
 			Save();
 		}
 

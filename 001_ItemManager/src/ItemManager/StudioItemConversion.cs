@@ -104,6 +104,7 @@ namespace ItemManager
 					if (dicItem.TryGetValue(acc.no, out var item))
 						while (dicItem.ContainsKey(acc.no))
 							acc.no += 1000;
+					dicItem[acc.no] = acc;
 					AdditionalItems.Add(acc);
 				}
 

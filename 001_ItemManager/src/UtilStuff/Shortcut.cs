@@ -67,24 +67,21 @@ namespace UtilStuff
 				var shiftList = new[] { "shift", "rightshift", "leftshift" };
 
 				var separators = new[] { ' ', ',', '+', '-', '\t' };
-				// Empty pieces from repeated separators stay in the list but never match a
-				// modifier or a key name.
-				var keys = shortcutString.ToLower().Split(separators).Distinct().ToList();
+				// Empty pieces from neighbouring separators, as in "ctrl + g", are left out.
+				var keys = shortcutString.ToLower().Split(separators, StringSplitOptions.RemoveEmptyEntries).Distinct().ToList();
 
 				useAlt = keys.Any(key => altList.Contains(key));
 				useCtrl = keys.Any(key => ctrlList.Contains(key));
 				useShift = keys.Any(key => shiftList.Contains(key));
 
 				string keyString = keys.FirstOrDefault(key => !altList.Contains(key) && !ctrlList.Contains(key) && !shiftList.Contains(key));
-				// With no regular key the shortcut stays modifier-only and keeps IsActive at its
-				// default of true.
+				IsActive = _enabled;
+				// With no regular key the shortcut stays modifier-only.
 				if (string.IsNullOrEmpty(keyString)) { return; }
 
 				// Matches the KeyCode name case-insensitively; an unknown name leaves key at its
 				// default, making it modifier-only.
 				key = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().FirstOrDefault(keyCode => keyCode.ToString().ToLower() == keyString);
-
-				IsActive = _enabled;
 			}
 			catch (Exception e)
 			{

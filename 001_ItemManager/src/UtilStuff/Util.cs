@@ -70,7 +70,7 @@ namespace UtilStuff
 					+ $"\r\nMessage:\r\n {e.Message}"
 					+ $"\r\nSource:\r\n {e.Source}"
 					+ $"\r\nStackTrace:\r\n {e.StackTrace}"
-					+ $"\r\nTargetSite:\r\n {e.TargetSite.DeclaringType.FullName} -> {e.TargetSite}"
+					+ $"\r\nTargetSite:\r\n {e.TargetSite?.DeclaringType.FullName} -> {e.TargetSite}"
 					+ "\r\n----------------------------------------------\r\n").Replace("\r\n", "\r\n" + indent)
 				: "";
 		}
