@@ -36,7 +36,7 @@ namespace UnityEngine
 			foreach (var b in live.Where(b => !b.started && b.enabledNow)) { b.started = true; Call(b, "Start"); }
 			foreach (var b in live.Where(b => b && b.enabledNow)) Call(b, "Update");
 			update?.Invoke();
-			Resume(c => c.wait == 0 ? c.frame < frame : c.wait == 2 && time >= c.until);
+			Resume(c => c.wait == 0 ? c.frame < frame : c.wait == 2 && time + 1e-4f >= c.until);
 			Resume(c => c.wait == 1 && c.frame <= frame);
 			foreach (var o in destroyQueue.ToList()) if (o) o.DestroyNow();
 			destroyQueue.Clear();

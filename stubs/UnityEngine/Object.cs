@@ -47,7 +47,7 @@ namespace UnityEngine
 		{
 			for (var t = src.GetType(); t != typeof(object); t = t.BaseType)
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && (f.IsPublic || f.IsDefined(typeof(SerializeField))))
+					if (!f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))))
 						f.SetValue(dst, CopyValue(f.GetValue(src), map));
 		}
 
