@@ -220,6 +220,7 @@ public static class Program
 				Toggle t => t.isOn ? " [x]" : " [ ]",
 				Button _ => " (button)",
 				Scrollbar s => $" scrollbar={s.value}",
+				CanvasScaler s => $" scaler={s.referenceResolution}",
 				Renderer r => $" renderer{Colors(r.material)}",
 				_ => ""
 			};
