@@ -248,8 +248,8 @@ public static class Program
 	{
 		var info = Info.Instance;
 		foreach (var g in info.dicItemGroup.OrderBy(g => g.Key)) Debug.Log($"group {g.Key}: {g.Value}");
-		foreach (var i in info.dicItemLoadInfo.Values.OrderBy(i => i.no))
-			Debug.Log($"item {i.no}: {i.name} [group {i.group}] {i.bundlePath}|{i.fileName}" + (i.isColor ? $" colour {string.Join("/", i.colorTarget)}" : "") + (i.isColor2 ? $" colour 2 {string.Join("/", i.color2Target)}" : ""));
+		foreach (var (no, i) in info.dicItemLoadInfo.OrderBy(i => i.Key))
+			Debug.Log($"item {no}: {i.name} [group {i.group}] {i.bundlePath}|{i.fileName}" + (i.isColor ? $" colour {string.Join("/", i.colorTarget)}" : "") + (i.isColor2 ? $" colour 2 {string.Join("/", i.color2Target)}" : ""));
 		foreach (CharaListInfo.TypeAccessoryFbx type in Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
 			foreach (var a in Character.Instance.charaListInfo.GetAccessoryFbxList(type, false).Values)
 				Debug.Log($"accessory {type} {a.Id}: {a.Name} {a.ABPath}|{a.PrefabF} parent {a.Parent} category {a.Category}");
