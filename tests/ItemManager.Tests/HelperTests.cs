@@ -96,6 +96,8 @@ public class HelperTests
 		Assert.Same(typeof(Shortcut), AsmTools.GetTypeByName("Shortcut", "ItemManager"));
 		Assert.Same(typeof(GameObject), AsmTools.GetTypeByName("GameObject"));
 		Assert.Null(AsmTools.GetTypeByName("GameObject", "ItemManager"));
+		Assert.Null(AsmTools.GetTypeByName("Shortcut", "NoSuchAssembly"));
+		Assert.Null(AsmHelper.typeof_IArchiveEntry);
 		Assert.Throws<ArgumentException>(() => AsmTools.GetTypeByName(""));
 		Assert.Same(typeof(GameObject).Assembly, AsmTools.AssemblyResolver(new AssemblyName("UnityEngine, Version=9.9.9.9")));
 		Assert.Same(typeof(GameObject).Assembly, AsmHelper.AssemblyResolver(new AssemblyName("UnityEngine, Version=9.9.9.9")));

@@ -20,6 +20,10 @@ public class HostRunTests
 		output = Game.Run(Game.Make("[ItemManager]\nShortcut = ctrl+nosuchkey\n"), "press f", Window, "press leftcontrol", Window);
 		Assert.Contains("ItemListCanvas(Clone) (inactive) scaler=(1920, 1080)\n  Window", output);
 		Assert.Contains("ItemListCanvas(Clone) scaler=(1920, 1080)\n  Window", output);
+
+		// With no plain key and no modifiers the shortcut never fires, not on every frame.
+		output = Game.Run(Game.Make("[ItemManager]\nShortcut = nosuchkey\n"), "frames 1", Window, "press f", Window);
+		Assert.DoesNotContain("ItemListCanvas(Clone) scaler=", output);
 	}
 
 	[Fact]

@@ -208,14 +208,15 @@ namespace ItemManager
         public void OnUpdate()
         {
             // With no plain key, the shortcut is modifiers only and fires on the frame a required
-            // modifier goes down. Each flag must match, so an unwanted modifier pressed in that
-            // frame counts as a mismatch and blocks it.
+            // modifier goes down while the others are held. Each flag must match, so an unwanted
+            // held modifier blocks it, and with no modifiers at all it never fires.
             if (!useNormalKey)
             {
-                var a = useAlt == (Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt));
-                var c = useCtrl == (Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightControl));
-                var s = useShift == (Input.GetKeyDown(KeyCode.LeftShift) || Input.GetKeyDown(KeyCode.RightShift));
-                if (a && c && s)
+                var a = useAlt == (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
+                var c = useCtrl == (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
+                var s = useShift == (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+                if (a && c && s && (Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt) || Input.GetKeyDown(KeyCode.LeftControl)
+                    || Input.GetKeyDown(KeyCode.RightControl) || Input.GetKeyDown(KeyCode.LeftShift) || Input.GetKeyDown(KeyCode.RightShift)))
                     OnButtonClick();
             }
             else

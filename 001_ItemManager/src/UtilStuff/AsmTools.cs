@@ -69,7 +69,7 @@ namespace UtilStuff
 			// It's not in the loaded assembly so we have to go through all assemblies to find it
 			typesOfAsm = string.IsNullOrEmpty(asmName)
 				? AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetLoadableTypes())
-				: GetAssemblyByName(asmName).GetLoadableTypes();
+				: GetAssemblyByName(asmName).GetLoadableTypes() ?? Enumerable.Empty<System.Type>();
 			
 			// Full-name matches take priority; a short-name match may return any type sharing that
 			// name.
