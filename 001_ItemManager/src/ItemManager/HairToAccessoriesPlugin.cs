@@ -125,8 +125,7 @@ namespace ItemManager
 
             var type = __instance.GetType();
             var cardInfoMethod = type.GetMethod("CreateCardInfo");
-            var invoke = cardInfoMethod.Invoke(__instance, null);
-            var cardInfo = invoke as CardInfo;
+            var cardInfo = cardInfoMethod.Invoke(__instance, null) as CardInfo;
 
             var memoryStream = new MemoryStream();
             using (var streamWriter = new StreamWriter(memoryStream, Encoding.UTF8))
@@ -181,56 +180,54 @@ namespace ItemManager
 
         private static string GetPathId(ListTypeFbx x)
         {
-            var ret = $"{x.ABPath}|"
+            return $"{x.ABPath}|"
                     + ((x.PrefabF == "0" || string.IsNullOrEmpty(x.PrefabF))
                            ? x.PrefabM
                            : x.PrefabF);
-
-            return ret;
         }
 
         public static void SetupHairAccessories()
         {
-            var acc = Singleton<Character>.Instance.charaListInfo.GetAccessoryFbxList(
+            var headAccessories = Singleton<Character>.Instance.charaListInfo.GetAccessoryFbxList(
                 CharaListInfo.TypeAccessoryFbx.ca_f_head,
                 false);
 
-            int bid = 50000;
+            int id = 50000;
 
-            var men1 = Singleton<Character>.Instance.charaListInfo.GetMaleFbxList(
+            var maleHair = Singleton<Character>.Instance.charaListInfo.GetMaleFbxList(
                 CharaListInfo.TypeMaleFbx.cm_f_hair,
                 true);
 
-            var wom1 = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
+            var femaleBackHair = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
                 CharaListInfo.TypeFemaleFbx.cf_f_hairB,
                 true);
 
-            var wom3 = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
+            var femaleFrontHair = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
                 CharaListInfo.TypeFemaleFbx.cf_f_hairF,
                 true);
 
-            var wom4 = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
+            var femaleSideHair = Singleton<Character>.Instance.charaListInfo.GetFemaleFbxList(
                 CharaListInfo.TypeFemaleFbx.cf_f_hairS,
                 true);
 
             var combined = new List<ListTypeFbx>();
 
-            combined.AddRange(men1.Values);
-            combined.AddRange(wom1.Values);
+            combined.AddRange(maleHair.Values);
+            combined.AddRange(femaleBackHair.Values);
             // The front and side hair lists skip their first entry, but the male and back hair
             // lists are taken whole.
-            combined.AddRange(wom3.Values.Skip(1));
-            combined.AddRange(wom4.Values.Skip(1));
+            combined.AddRange(femaleFrontHair.Values.Skip(1));
+            combined.AddRange(femaleSideHair.Values.Skip(1));
 
             // Accessory slots whose name starts with "<" are left out, and duplicate path ids keep
             // only their first entry, so ToDictionary cannot throw on a repeated key.
-            var accessoryItems = acc.Where(x => !x.Value.Name.StartsWith("<")).Select(x => new KeyValuePair<string, int>(GetPathId(x.Value), x.Key)).GroupBy(x => x.Key).Select(g => g.First()).ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
+            var accessoryItems = headAccessories.Where(x => !x.Value.Name.StartsWith("<")).Select(x => new KeyValuePair<string, int>(GetPathId(x.Value), x.Key)).GroupBy(x => x.Key).Select(g => g.First()).ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
 
             // The hair key is ABPath plus the prefab that is actually used, so a hair model that
             // is already in the accessory list is found by the same key and skipped.
-            var x1 = combined.Where(x => !x.Name.StartsWith("<")).Select(x => new KeyValuePair<string, ListTypeFbx>(GetPathId(x), x)).GroupBy(x => x.Key).Select(g => g.First()).ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
+            var hairItems = combined.Where(x => !x.Name.StartsWith("<")).Select(x => new KeyValuePair<string, ListTypeFbx>(GetPathId(x), x)).GroupBy(x => x.Key).Select(g => g.First()).ToDictionary(keyItem => keyItem.Key, valueItem => valueItem.Value);
 
-            foreach (var item in x1)
+            foreach (var item in hairItems)
             {
                 if (item.Value.PrefabF == "intentionally empty" ||
                     item.Value.PrefabM == "intentionally empty")
@@ -239,64 +236,64 @@ namespace ItemManager
                 if (accessoryItems.ContainsKey(item.Key))
                     continue;
 
-                bid++;
+                id++;
 
-                var ltf = item.Value;
-                var bs = ltf.Clone();
+                var hair = item.Value;
+                var copy = hair.Clone();
 
-                bs.Parent = "AP_Head";
+                copy.Parent = "AP_Head";
                 // A female prefab of "0" or empty means the male prefab is the one to use; both
                 // fields get the same value so the item loads the same way for either sex.
-                bs.PrefabM = bs.PrefabF = ltf.PrefabF == "0" || string.IsNullOrEmpty(ltf.PrefabF)
-                                              ? ltf.PrefabM
-                                              : ltf.PrefabF;
+                copy.PrefabM = copy.PrefabF = hair.PrefabF == "0" || string.IsNullOrEmpty(hair.PrefabF)
+                                              ? hair.PrefabM
+                                              : hair.PrefabF;
                 // Copies made here go into category 400 with Type and IsGet set to 0.
-                bs.Category = 400;
-                bs.Type = 0;
-                bs.IsGet = 0;
+                copy.Category = 400;
+                copy.Type = 0;
+                copy.IsGet = 0;
 
                 // Ids start above 50000 and move past any id that is already in the accessory list
-                // or was added earlier, so acc.Add and hairDictionary.Add never meet a duplicate
+                // or was added earlier, so headAccessories.Add and hairDictionary.Add never meet a duplicate
                 // key.
-                while (acc.ContainsKey(bid) || hairDictionary.ContainsKey(bid))
-                    bid++;
+                while (headAccessories.ContainsKey(id) || hairDictionary.ContainsKey(id))
+                    id++;
 
-                bs.Id = bid;
-                acc.Add(bid, bs);
-                hairDictionary.Add(bid, bs);
+                copy.Id = id;
+                headAccessories.Add(id, copy);
+                hairDictionary.Add(id, copy);
             }
         }
 
         /// <summary>
         /// Works like the loop body in SetupHairAccessories but uses category 350. Id is assigned
-        /// before the collision loop, so bs.Id can differ from the key it is stored under.
+        /// before the collision loop, so copy.Id can differ from the key it is stored under.
         /// </summary>
-        private static void Add(Dictionary<int, ListTypeFbx> accDic, ref int id, ListTypeFbx ltf)
+        private static void Add(Dictionary<int, ListTypeFbx> accDic, ref int id, ListTypeFbx hair)
         {
-            var bs = ltf.Clone();
+            var copy = hair.Clone();
 
-            bs.Id = id;
-            bs.Parent = "AP_Head";
-            bs.PrefabM = bs.PrefabF = ltf.PrefabF == "0" || string.IsNullOrEmpty(ltf.PrefabF)
-                                          ? ltf.PrefabM
-                                          : ltf.PrefabF;
-            bs.Category = 350;
-            bs.Type = 0;
-            bs.IsGet = 0;
+            copy.Id = id;
+            copy.Parent = "AP_Head";
+            copy.PrefabM = copy.PrefabF = hair.PrefabF == "0" || string.IsNullOrEmpty(hair.PrefabF)
+                                          ? hair.PrefabM
+                                          : hair.PrefabF;
+            copy.Category = 350;
+            copy.Type = 0;
+            copy.IsGet = 0;
 
             while (accDic.ContainsKey(id) || hairDictionary.ContainsKey(id))
                 id++;
 
-            accDic.Add(id, bs);
-            hairDictionary.Add(id, bs);
+            accDic.Add(id, copy);
+            hairDictionary.Add(id, copy);
         }
 
         private void UpdateCustomIdDictionary()
         {
-            foreach (var kvp in hairDictionary.Values)
+            foreach (var hair in hairDictionary.Values)
             {
                 // Registration uses the Category stored on each copied entry.
-                CharaListInfo.AddCustomID(kvp.Category, kvp.Id, 2);
+                CharaListInfo.AddCustomID(hair.Category, hair.Id, 2);
             }
         }
 
