@@ -15,7 +15,7 @@ namespace ItemManager
 {
     public class ItemManagerPlugin : DefaultPluginUtil.PluginWithDefaultInfo, IEnhancedPlugin
     {
-        private GameObject SearchWindow = null;
+        private GameObject searchWindow = null;
         private Studio.Studio studio = null;
 
         private bool useCtrl = false;
@@ -42,21 +42,21 @@ namespace ItemManager
 
                 // The setting is split on '+', e.g. "ctrl+shift+g" gives Ctrl, Shift and key G.
                 // Matching is lower-case against KeyCode names, so "g" finds KeyCode.G.
-                var keyString = ModPrefs.GetString(Name, "Shortcut", "shift+f", true).ToLower().Split('+').Distinct().ToList();
-                useAlt = keyString.Where(o => altList.Contains(o)).Count() > 0;
-                useCtrl = keyString.Where(o => ctrlList.Contains(o)).Count() > 0;
-                useShift = keyString.Where(o => shiftList.Contains(o)).Count() > 0;
+                var keys = ModPrefs.GetString(Name, "Shortcut", "shift+f", true).ToLower().Split('+').Distinct().ToList();
+                useAlt = keys.Where(o => altList.Contains(o)).Count() > 0;
+                useCtrl = keys.Where(o => ctrlList.Contains(o)).Count() > 0;
+                useShift = keys.Where(o => shiftList.Contains(o)).Count() > 0;
                 // Only the first token that is not a modifier is used as the key, and any later
                 // ones are ignored.
-                var tempStr = keyString.Where(o => !altList.Contains(o) && !ctrlList.Contains(o) && !shiftList.Contains(o)).FirstOrDefault();
-                useNormalKey = !String.IsNullOrEmpty(tempStr);
+                var keyName = keys.Where(o => !altList.Contains(o) && !ctrlList.Contains(o) && !shiftList.Contains(o)).FirstOrDefault();
+                useNormalKey = !String.IsNullOrEmpty(keyName);
                 if (useNormalKey)
                 {
-                    var list = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().Where(v => v.ToString().ToLower() == tempStr);
-                    key = list.Any() ? list.First() : KeyCode.F;
+                    var matchingKeys = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().Where(v => v.ToString().ToLower() == keyName);
+                    key = matchingKeys.Any() ? matchingKeys.First() : KeyCode.F;
                     // An unknown key name leaves the shortcut as modifiers only, with no plain
                     // key, while key itself falls back to F.
-                    useNormalKey = list.Any();
+                    useNormalKey = matchingKeys.Any();
                 }
             }
             catch (Exception ex)
@@ -85,22 +85,22 @@ namespace ItemManager
                 if (content.Find("ItemManagerGUI") == null)
                 {
                     var template = content.Find("Background");
-                    var ourTemplate = GameObject.Instantiate(template.gameObject);
-                    ourTemplate.name = "ItemManagerGUI";
-                    var text = ourTemplate.transform.Find("Text").GetComponent<Text>();
+                    var searchButton = GameObject.Instantiate(template.gameObject);
+                    searchButton.name = "ItemManagerGUI";
+                    var text = searchButton.transform.Find("Text").GetComponent<Text>();
 
                     text.text = "Search...";
                     text.SetLayoutDirty();
-                    ourTemplate.transform.SetParent(template.transform.parent);
+                    searchButton.transform.SetParent(template.transform.parent);
 
-                    var button = ourTemplate.GetComponent<Button>();
+                    var button = searchButton.GetComponent<Button>();
                     // Replacing the event drops the listeners copied from the template button, so
                     // clicking does not also trigger the template's action.
                     button.onClick = new Button.ButtonClickedEvent();
                     button.onClick.AddListener(OnButtonClick);
                     // Places the new button 30 units below the template it was cloned from.
-                    ourTemplate.transform.localPosition = template.transform.localPosition - new Vector3(0f, 30f, 0f);
-                    ourTemplate.transform.localScale = Vector3.one;
+                    searchButton.transform.localPosition = template.transform.localPosition - new Vector3(0f, 30f, 0f);
+                    searchButton.transform.localScale = Vector3.one;
                 }
 
                 var routines = new GameObject("Routines", typeof(RoutinesComponentExtension.RoutinesComponent)).GetComponent<RoutinesComponentExtension.RoutinesComponent>();
@@ -144,15 +144,15 @@ namespace ItemManager
             try
             {
                 var info = Singleton<Info>.Instance;
-                var input = info.dicItemLoadInfo;
-                var groupList = info.dicItemGroup;
+                var dicItem = info.dicItemLoadInfo;
+                var groupDic = info.dicItemGroup;
                 // Collects every non-letter, non-digit character found in any item name, so that
                 // leading symbols can be trimmed before sorting. A name like "[A] Chair" then
                 // sorts under "A] Chair", not before all letters.
-                var specialChars = input.SelectMany(itm => itm.Value.name, (itm, chr) => new { itm, chr }).Where(a => !char.IsLetterOrDigit(a.chr)).Select(a => a.chr).OrderBy(ch => ch).Distinct().ToArray();
+                var specialChars = dicItem.SelectMany(itm => itm.Value.name, (itm, chr) => new { itm, chr }).Where(a => !char.IsLetterOrDigit(a.chr)).Select(a => a.chr).OrderBy(ch => ch).Distinct().ToArray();
                 // Sorting happens here, before the list is built, so the window receives items
                 // already in name order.
-                var orderedList = input.Where(itm => ItemIsNotPlaceholderSphere(itm)).OrderBy(o => o.Value.name.TrimStart(specialChars)).ToList();
+                var orderedList = dicItem.Where(itm => ItemIsNotPlaceholderSphere(itm)).OrderBy(o => o.Value.name.TrimStart(specialChars)).ToList();
                 // using name sort
                 List<SearchWindowListItem> items = new List<SearchWindowListItem>();
                 foreach (var item in orderedList)
@@ -162,12 +162,12 @@ namespace ItemManager
                         id = item.Key,
                         categoryId = item.Value.group,
                         name = item.Value.name,
-                        info = groupList.TryGetValue(item.Value.group, out var value) ? value : $"unknown (category ID: {item.Value.group})"
+                        info = groupDic.TryGetValue(item.Value.group, out var value) ? value : $"unknown (category ID: {item.Value.group})"
                     };
                     items.Add(searchItem);
                 }
-                SearchWindow = UI_Lib.SearchWindow.GetSearchWindow(items, groupList, SelectActionF);
-                var windowRect = SearchWindow.transform.GetChild(0).GetComponent<RectTransform>();
+                searchWindow = SearchWindow.GetSearchWindow(items, groupDic, SelectActionF);
+                var windowRect = searchWindow.transform.GetChild(0).GetComponent<RectTransform>();
 
                 windowRect.anchorMin = new Vector2(0.2f, 0.5f);
                 windowRect.anchorMax = new Vector2(0.2f, 0.5f);
@@ -176,11 +176,11 @@ namespace ItemManager
                 windowRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, windowRect.rect.width * 1.5f);
 
                 // UI scaling
-                var s = ModPrefs.GetFloat(Name, "UIScale", 1, true);
+                var scale = ModPrefs.GetFloat(Name, "UIScale", 1, true);
                 // A scale of 0 would divide by zero, so it is treated as 1. A scale of 2 halves
                 // the reference resolution, which makes the UI twice as large.
-                if (s == 0) s = 1;
-                SearchWindow.GetComponent<CanvasScaler>().referenceResolution /= s;
+                if (scale == 0) scale = 1;
+                searchWindow.GetComponent<CanvasScaler>().referenceResolution /= scale;
             }
             catch (Exception ex)
             {
@@ -212,10 +212,10 @@ namespace ItemManager
             // held modifier blocks it, and with no modifiers at all it never fires.
             if (!useNormalKey)
             {
-                var a = useAlt == (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
-                var c = useCtrl == (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
-                var s = useShift == (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
-                if (a && c && s && (Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt) || Input.GetKeyDown(KeyCode.LeftControl)
+                var alt = useAlt == (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
+                var ctrl = useCtrl == (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
+                var shift = useShift == (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+                if (alt && ctrl && shift && (Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt) || Input.GetKeyDown(KeyCode.LeftControl)
                     || Input.GetKeyDown(KeyCode.RightControl) || Input.GetKeyDown(KeyCode.LeftShift) || Input.GetKeyDown(KeyCode.RightShift)))
                     OnButtonClick();
             }
@@ -224,18 +224,18 @@ namespace ItemManager
                 // With a plain key, modifiers are checked as held, not just pressed, and the plain
                 // key supplies the single trigger frame. Holding an extra modifier that was not
                 // configured blocks the shortcut.
-                var a = useAlt == (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
-                var c = useCtrl == (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
-                var s = useShift == (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
-                if (a && c && s && Input.GetKeyDown(key))
+                var alt = useAlt == (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt));
+                var ctrl = useCtrl == (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
+                var shift = useShift == (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
+                if (alt && ctrl && shift && Input.GetKeyDown(key))
                     OnButtonClick();
             }
         }
         private void OnButtonClick()
         {
-            // Does nothing when the window failed to build, because SearchWindow stays null in
+            // Does nothing when the window failed to build, because searchWindow stays null in
             // that case.
-            SearchWindow?.SetActive(!SearchWindow.activeSelf);
+            searchWindow?.SetActive(!searchWindow.activeSelf);
         }
 
         public static bool ItemIsNotPlaceholderSphere(KeyValuePair<int, Info.ItemLoadInfo> x)
@@ -243,7 +243,7 @@ namespace ItemManager
             // Filters out placeholder entries whose name is "Empty" followed by exactly eight
             // characters that parse as an int, e.g. "Empty00000012". A name like "Empty12" or
             // "EmptyBox0001" is kept.
-            return !(x.Value.name.Length == 13 && x.Value.name.StartsWith("Empty") && int.TryParse(x.Value.name.Substring(5), out int a));
+            return !(x.Value.name.Length == 13 && x.Value.name.StartsWith("Empty") && int.TryParse(x.Value.name.Substring(5), out _));
         }
     }
 
