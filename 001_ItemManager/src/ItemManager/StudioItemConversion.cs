@@ -31,21 +31,21 @@ namespace ItemManager
 		private static void SetMapGroupId()
 		{
 			var name = Assembly.GetExecutingAssembly().GetName().Name;
-			var res = ModPrefs.GetInt(name, "MapGroupId", -1, false);
+			var id = ModPrefs.GetInt(name, "MapGroupId", -1, false);
 			var groupDic = Singleton<Info>.Instance.dicItemGroup;
 			// No stored id yet, so take the first free group key from 81 upward and persist it so
 			// later sessions reuse it.
-			if (res == -1)
+			if (id == -1)
 			{
 				mapGroup = 81;
 				while (groupDic.ContainsKey(mapGroup))
 					mapGroup++;
 				ModPrefs.SetInt(name, "MapGroupId", mapGroup);
 			}
-			else if (groupDic.ContainsValue("Unknown: " + res))
-				mapGroup = groupDic.FirstOrDefault(x => x.Value == "Unknown: " + res).Key;
+			else if (groupDic.ContainsValue("Unknown: " + id))
+				mapGroup = groupDic.FirstOrDefault(x => x.Value == "Unknown: " + id).Key;
 			else
-				mapGroup = res;
+				mapGroup = id;
 			// Overwrites any label at that key, including the placeholder found above.
 			groupDic[mapGroup] = "Maps";
 		}
@@ -79,8 +79,8 @@ namespace ItemManager
 			else
 				accessoryGroup = id;
 
-			foreach (CharaListInfo.TypeAccessoryFbx j in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
-				groupDic[accessoryGroup + (int)j] = "Acc. (" + j.ToString().Substring(5) + ")";
+			foreach (CharaListInfo.TypeAccessoryFbx type in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
+				groupDic[accessoryGroup + (int)type] = "Acc. (" + type.ToString().Substring(5) + ")";
 		}
 
 		public static void AddMapsAndAccessories()
@@ -95,13 +95,13 @@ namespace ItemManager
 
 			Singleton<Manager.Character>.Instance.charaListInfo.GetAccessoryFbxList(0, false);
 			foreach (CharaListInfo.TypeAccessoryFbx type in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
-				foreach (var acc in Singleton<Manager.Character>.Instance.charaListInfo.GetAccessoryFbxList(type, true).Where(x => !x.Value.Name.StartsWith("<")).Select(x => GetItemInfoFromAccessory(x.Value, type)).ToList() ?? new List<Info.ItemLoadInfo>())
+				foreach (var acc in Singleton<Manager.Character>.Instance.charaListInfo.GetAccessoryFbxList(type, true).Where(x => !x.Value.Name.StartsWith("<")).Select(x => GetItemInfoFromAccessory(x.Value, type)).ToList())
 				{
 					// Angle brackets are replaced so the stored name has none.
 					acc.name = acc.name.Replace('<', '-').Replace('>', '-');
 					// Steps the number up by 1000 until it no longer collides with an existing
 					// item.
-					if (dicItem.TryGetValue(acc.no, out var item))
+					if (dicItem.ContainsKey(acc.no))
 						while (dicItem.ContainsKey(acc.no))
 							acc.no += 1000;
 					dicItem[acc.no] = acc;
@@ -118,7 +118,7 @@ namespace ItemManager
 					dicItem[no] = map;
 				else
 				{
-					if (dicItem.TryGetValue(map.no, out var post))
+					if (dicItem.ContainsKey(map.no))
 					{
 						while (dicItem.ContainsKey(map.no))
 							map.no += 1000;
@@ -135,29 +135,29 @@ namespace ItemManager
 			// Group labels are written again after saving so they end up set even if earlier steps
 			// changed them.
 			AdditionalItems.Save();
-			foreach (CharaListInfo.TypeAccessoryFbx j in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
-				Singleton<Info>.Instance.dicItemGroup[accessoryGroup + (int)j] = "Acc. (" + j.ToString().Substring(5) + ")";
+			foreach (CharaListInfo.TypeAccessoryFbx type in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
+				Singleton<Info>.Instance.dicItemGroup[accessoryGroup + (int)type] = "Acc. (" + type.ToString().Substring(5) + ")";
 			Singleton<Info>.Instance.dicItemGroup[mapGroup] = "Maps";
 
 		}
 
 		public static void DoPatches()
 		{
-			HarmonyInstance toolInstance = HarmonyInstance.Create("com.hs.itemseverywhere");
+			HarmonyInstance harmony = HarmonyInstance.Create("com.hs.itemseverywhere");
 
 			// Patches the last overload named "Load", so it depends on the declaration order
 			// returned by GetMethods.
-			toolInstance.Patch(typeof(AddObjectItem).GetMethods().Where(m => m.Name == "Load").Last(), null, new HarmonyMethod(typeof(StudioItemConversion).GetMethod("OCIItem_Load_Patch")));
-			toolInstance.Patch(typeof(OCIItem).GetMethod("UpdateColor"), new HarmonyMethod(typeof(StudioItemConversion).GetMethod("UpdateColor_Patch")));
-			toolInstance.Patch(typeof(HSResolveMoreSlotIDPlugin.NeoDataHandler).GetMethod("LoadNeoItems"), null, new HarmonyMethod(typeof(StudioItemConversion).GetMethod("RenameGroups")));
+			harmony.Patch(typeof(AddObjectItem).GetMethods().Where(m => m.Name == "Load").Last(), null, new HarmonyMethod(typeof(StudioItemConversion).GetMethod("OCIItem_Load_Patch")));
+			harmony.Patch(typeof(OCIItem).GetMethod("UpdateColor"), new HarmonyMethod(typeof(StudioItemConversion).GetMethod("UpdateColor_Patch")));
+			harmony.Patch(typeof(HSResolveMoreSlotIDPlugin.NeoDataHandler).GetMethod("LoadNeoItems"), null, new HarmonyMethod(typeof(StudioItemConversion).GetMethod("RenameGroups")));
 		}
 
 		public static void RenameGroups()
 		{
 			SetAccessoryGroupId();
 			SetMapGroupId();
-			foreach (CharaListInfo.TypeAccessoryFbx j in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
-				Singleton<Info>.Instance.dicItemGroup[accessoryGroup + (int)j] = "Acc. (" + j.ToString().Substring(5) + ")";
+			foreach (CharaListInfo.TypeAccessoryFbx type in System.Enum.GetValues(typeof(CharaListInfo.TypeAccessoryFbx)))
+				Singleton<Info>.Instance.dicItemGroup[accessoryGroup + (int)type] = "Acc. (" + type.ToString().Substring(5) + ")";
 			Singleton<Info>.Instance.dicItemGroup[mapGroup] = "Maps";
 
 		}
@@ -253,29 +253,28 @@ namespace ItemManager
 
 			if (itemInfo.isColor)
 			{
-				List<KeyValuePair<string, OCIItem.ColorTargetInfo>> listWork = GetTarget(__result.objectItem, itemInfo.colorTarget);
+				List<KeyValuePair<string, OCIItem.ColorTargetInfo>> targets = GetTarget(__result.objectItem, itemInfo.colorTarget);
 
 				if (itemInfo.isColor2)
 				{
-                    foreach (KeyValuePair<string, OCIItem.ColorTargetInfo> item in listWork.Where(v => itemInfo.color2Target.Any(s => s == v.Key)))
+                    foreach (KeyValuePair<string, OCIItem.ColorTargetInfo> item in targets.Where(v => itemInfo.color2Target.Any(s => s == v.Key)))
                     {
                         item.Value.isColor2 = true;
                     }
                     // Secondary targets not already in the main list are added and marked as
                     // secondary-only.
-                    List<KeyValuePair<string, OCIItem.ColorTargetInfo>> list2 = GetTarget(__result.objectItem, itemInfo.color2Target.Where(s => !listWork.Any(v => v.Key == s)).ToArray());
-					if (!NullCheck.IsNullOrEmpty(list2))
+                    List<KeyValuePair<string, OCIItem.ColorTargetInfo>> secondaryOnly = GetTarget(__result.objectItem, itemInfo.color2Target.Where(s => !targets.Any(v => v.Key == s)).ToArray());
+					if (!NullCheck.IsNullOrEmpty(secondaryOnly))
 					{
-						int j = 0;
-						for (int num2 = list2.Count; j < num2; j++)
+						for (int j = 0; j < secondaryOnly.Count; j++)
 						{
-							list2[j].Value.isColor2 = true;
-							list2[j].Value.isColor2Only = true;
+							secondaryOnly[j].Value.isColor2 = true;
+							secondaryOnly[j].Value.isColor2Only = true;
 						}
-						listWork.AddRange(list2);
+						targets.AddRange(secondaryOnly);
 					}
 				}
-				__result.colorTargets = listWork.Select(v => v.Value).ToArray();
+				__result.colorTargets = targets.Select(v => v.Value).ToArray();
 				if (forceCopy)
 					CopyColorFromMaterial(__result);
 				// The updated item info is persisted through AdditionalItems.
@@ -291,13 +290,13 @@ namespace ItemManager
 			// The main colour and specular values come from the first target's material.
 			Material material = accessory.colorTargets[0].material;
 			Color color = material.GetColor(Manager.Character.Instance._Color);
-			Color color2 = material.GetColor(Manager.Character.Instance._SpecColor);
-			float @float = material.GetFloat(Manager.Character.Instance._Metallic);
-			float float2 = material.GetFloat(Manager.Character.Instance._Smoothness);
+			Color specularColor = material.GetColor(Manager.Character.Instance._SpecColor);
+			float metallic = material.GetFloat(Manager.Character.Instance._Metallic);
+			float smoothness = material.GetFloat(Manager.Character.Instance._Smoothness);
 			accessory.itemInfo.color.SetDiffuseRGBA(color);
-			accessory.itemInfo.color.SetSpecularRGB(color2);
-			accessory.itemInfo.color.specularIntensity = @float;
-			accessory.itemInfo.color.specularSharpness = float2;
+			accessory.itemInfo.color.SetSpecularRGB(specularColor);
+			accessory.itemInfo.color.specularIntensity = metallic;
+			accessory.itemInfo.color.specularSharpness = smoothness;
 			// The secondary colour is read from the first target marked isColor2, if there is one.
 			OCIItem.ColorTargetInfo colorTargetInfo = accessory.colorTargets.FirstOrDefault(c => c.isColor2);
 			if (colorTargetInfo != null)
