@@ -10,13 +10,13 @@ namespace ItemManager
 	public static class AdditionalItems
 	{
 
-		private static readonly Dictionary<int, string /*listItem*/> dic = new Dictionary<int, string>();
+		private static readonly Dictionary<int, string /*listItem*/> listItemDic = new Dictionary<int, string>();
 		private static bool newItemsAdded = false;
 
 		public static void Add(Studio.Info.ItemLoadInfo item)
 		{
 			// The same item number overwrites its earlier entry.
-			dic[item.no] = item.ToListItem();
+			listItemDic[item.no] = item.ToListItem();
 			// Keyed by bundle and file, so re-adding the same asset replaces its list line but
 			// gets a fresh id.
 			listFileDic[item.GetPathId()] = item.ToListItem(true);
@@ -25,13 +25,13 @@ namespace ItemManager
 
 		public static void Update(Studio.Info.ItemLoadInfo item)
 		{
-			if (!dic.TryGetValue(item.no, out var prevListItem))
+			if (!listItemDic.TryGetValue(item.no, out var prevListItem))
 				return;
 			var listItem = item.ToListItem();
 			// Saves only when the serialized line actually changed.
 			if (prevListItem.Equals(listItem, System.StringComparison.Ordinal))
 				return;
-			dic[item.no] = listItem;
+			listItemDic[item.no] = listItem;
 			// The list file keeps the line's own id.
 			listFileDic[item.GetPathId()] = listFileDic[item.GetPathId()].Split('>')[0] + listItem.Substring(listItem.IndexOf('>'));
 			Save();

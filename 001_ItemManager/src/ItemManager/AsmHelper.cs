@@ -40,6 +40,6 @@ namespace ItemManager
 		/// Read at type initialization; if "Merged" is not loaded yet, both stay null.
 		/// </summary>
 		public static System.Reflection.Assembly assemblyByName_Merged = GetAssemblyByName("Merged");
-		public static Type typeof_IArchiveEntry = assemblyByName_Merged?.GetLoadableTypes().FirstOrDefault(x => x.FullName == $"SharpCompress.Archives.IArchiveEntry");
+		public static Type typeof_IArchiveEntry = assemblyByName_Merged?.GetLoadableTypes().FirstOrDefault(x => x.FullName == "SharpCompress.Archives.IArchiveEntry");
 	}
 }
