@@ -11,7 +11,7 @@ public class DraggableWindow : MonoBehaviour, IDragHandler
     // Start is called before the first frame update
     void Start()
     {
-        rect = gameObject.transform.gameObject.GetComponent<RectTransform>();
+        rect = GetComponent<RectTransform>();
     }
 
     public void OnDrag(PointerEventData eventData) {

@@ -165,8 +165,8 @@ public class ScrollViewManager : MonoBehaviour
             CategorySelections.Add(toggle, cat.Key); // DONT FURGING CHANGE THE ORDER OF THIS OR ELSE THE EVENTID CALLBACK MAY BREAK (ie clicking category filters doesn't update the items anymore....)
 
             // Add middle click callback
-            EventTrigger et = toggle.GetComponent<EventTrigger>();
-            if (et == null) et = toggle.gameObject.AddComponent<EventTrigger>();
+            EventTrigger eventTrigger = toggle.GetComponent<EventTrigger>();
+            if (eventTrigger == null) eventTrigger = toggle.gameObject.AddComponent<EventTrigger>();
 
             EventTrigger.Entry entry = new EventTrigger.Entry() {
                 eventID = EventTriggerType.PointerClick
@@ -174,9 +174,9 @@ public class ScrollViewManager : MonoBehaviour
             entry.callback.AddListener((data) => {
                 // Assumes the toggle template carries IgnoreScrollEvents; without it this line
                 // throws on click.
-                IgnoreScrollEvents ign = toggle.gameObject.GetComponent<IgnoreScrollEvents>();
+                IgnoreScrollEvents ignoreScroll = toggle.gameObject.GetComponent<IgnoreScrollEvents>();
 
-                if (!ign.IsDragging) {
+                if (!ignoreScroll.IsDragging) {
                     switch ((data as PointerEventData).button) {
                         case PointerEventData.InputButton.Right:
                             foreach (Toggle t in Categories_ContentTransform.GetComponentsInChildren<Toggle>()) {
@@ -204,10 +204,10 @@ public class ScrollViewManager : MonoBehaviour
                     toggle.isOn = !toggle.isOn;
 
                     // Handles the case were you drag the toggle checkbox somewhere else, which would bring the window focus away from the ScrollWindow and break it.
-                    StartCoroutine(ign.DelayedEndDrag());
+                    StartCoroutine(ignoreScroll.DelayedEndDrag());
                 }
             });
-            et.triggers.Add(entry);
+            eventTrigger.triggers.Add(entry);
         }
 
         StartCoroutine(PopulateItemsRoutine());
@@ -254,7 +254,7 @@ public class ScrollViewManager : MonoBehaviour
         int firstIndex = -(int)(VisibleContentRT.localPosition.y / itemHeight);
 
         // Stops at the list end so the last buttons are not indexed past items.
-        for (int i = 0, constIndex = Math.Min(buttonTexts.Count, items.Count - firstIndex); i < constIndex; i++) {
+        for (int i = 0, count = Math.Min(buttonTexts.Count, items.Count - firstIndex); i < count; i++) {
             buttonTexts[i].text = items[firstIndex + i].name;
         }
     }
@@ -286,7 +286,6 @@ public class ScrollViewManager : MonoBehaviour
         GetComponent<ScrollRect>().scrollSensitivity = itemHeight;
 
         // Remove all design time buttons if present
-        int constIndex;
         if (!designTimeButton_Removed) {
             foreach (Button button in VisibleContentRT.GetComponentsInChildren<Button>()) {
                 // Somewhat hacky fix for when undeleted placholder list items clamp are interactible and mess up index clicking...
@@ -302,10 +301,10 @@ public class ScrollViewManager : MonoBehaviour
 
         // One extra button covers a partially shown row, e.g. viewport 300, height 50 gives 7
         // buttons, capped at the item count.
-        constIndex = Math.Min((int)Math.Ceiling(ViewportRT.rect.height / itemHeight) + 1, items.Count);
+        int buttonCount = Math.Min((int)Math.Ceiling(ViewportRT.rect.height / itemHeight) + 1, items.Count);
 
         // Add enough buttons to fill up window
-        for (int i = buttons.Count; i < constIndex; i++) {
+        for (int i = buttons.Count; i < buttonCount; i++) {
             RectTransform listItem = Instantiate(ListItem);
             listItem.transform.SetParent(VisibleContentRT.gameObject.transform, false);
 
@@ -333,7 +332,7 @@ public class ScrollViewManager : MonoBehaviour
         }
 
         // Walks backwards so removal by index does not shift the unvisited entries.
-        for (int i = buttons.Count - 1; i >= constIndex; i--) {
+        for (int i = buttons.Count - 1; i >= buttonCount; i--) {
             buttons[i].onClick.RemoveAllListeners();
 
             PointerEventsController pointerController = buttons[i].GetComponent<PointerEventsController>();
@@ -443,11 +442,9 @@ public class ScrollViewManager : MonoBehaviour
 
     // Culture-insensitive comparison settings for the search filter
     private static readonly CompareInfo compareInfo = CultureInfo.InvariantCulture.CompareInfo;
-    private static readonly CompareOptions ignoreKanaTypeSetting = CompareOptions.IgnoreKanaType;
-    private static readonly CompareOptions ignoreWidthSetting = CompareOptions.IgnoreWidth;
 
     /// <summary>
     /// Matching ignores case, diacritics, kana type and character width.
     /// </summary>
-    private static CompareOptions options = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace | ignoreKanaTypeSetting | ignoreWidthSetting;
+    private static CompareOptions options = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace | CompareOptions.IgnoreKanaType | CompareOptions.IgnoreWidth;
 }

@@ -107,19 +107,19 @@ namespace UI_Lib
 
             // This loads from the bundle after Unload(false) from an earlier call; unloading keeps
             // loaded objects alive.
-            GameObject searchWindow = bundle.LoadAsset<GameObject>("ItemListCanvas");
+            GameObject prefab = bundle.LoadAsset<GameObject>("ItemListCanvas");
             GameObject buttonResource = null;
 
-            GameObject instn = UnityEngine.Object.Instantiate(searchWindow);
+            GameObject searchWindow = UnityEngine.Object.Instantiate(prefab);
             // Runs before Start, so the window is configured before its first activation.
-            instn.GetComponentInChildren<ScrollViewManager>().SetupList(buttonResource, itemList, groupDictionary, selectAction);
+            searchWindow.GetComponentInChildren<ScrollViewManager>().SetupList(buttonResource, itemList, groupDictionary, selectAction);
             // Returned inactive; the caller activates it, which then triggers Start.
-            instn.SetActive(false);
+            searchWindow.SetActive(false);
 
             // False keeps objects already loaded from the bundle alive.
             bundle.Unload(false);
 
-            return instn;
+            return searchWindow;
         }
     }
 
